@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using GTA;
 using GTA.Math;
 using GTA.UI;
+using Screen = GTA.UI.Screen;
 using LemonUI;
 using LemonUI.Menus;
 
@@ -65,7 +66,7 @@ namespace BankMod
 
         private void LoadConfiguration()
         {
-            string settingsPath = "scripts/LATaxSystemConfig.ini";
+            string settingsPath = "scripts/BankModConfig.ini";
             // When the file is missing, it is seeded with the same defaults used by the field
             // initializers and the GetValue fallbacks below.
             if (!File.Exists(settingsPath))

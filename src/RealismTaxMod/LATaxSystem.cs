@@ -6,6 +6,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
+using Screen = GTA.UI.Screen;
 using LemonUI;
 using LemonUI.Menus;
 
