@@ -12,16 +12,22 @@ using Xunit;
 
 namespace Tests
 {
-    public abstract class GameTest
+    public abstract class GameTest : IDisposable
     {
         protected static readonly Vector3 Branch = new Vector3(150.2f, -1040.6f, 29.4f);
         protected static readonly Vector3 Cell = new Vector3(1690.5f, 2565.8f, 45.5f);
         private readonly StringWriter screen = new StringWriter();
+        private readonly string games = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         protected string folder;
 
         protected GameTest()
         {
             Console.SetOut(screen);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(games, true);
         }
 
         protected static int Cash
@@ -36,7 +42,7 @@ namespace Tests
         /// </summary>
         protected void NewGame(string taxSettings = null)
         {
-            folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            folder = Path.Combine(games, Path.GetRandomFileName());
             Directory.CreateDirectory(Path.Combine(folder, "scripts"));
             foreach (string name in new[] { "BankMod.dll", "RealismTaxMod.dll", "LemonUI.SHVDN3.dll" })
             {
