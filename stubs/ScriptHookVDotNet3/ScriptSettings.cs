@@ -1,4 +1,4 @@
-// Stands in for ScriptHookVDotNet's settings file: [SECTION] and key=value lines, read and written for real.
+// Stands in for the game with ScriptHookVDotNet: its settings file, [SECTION] and key=value lines, read and written for real.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
