@@ -110,6 +110,16 @@ namespace Tests
         }
 
         [Fact]
+        public void SavingsInterestPastTwoBillionStaysPositive()
+        {
+            NewGame();
+            File.WriteAllText(Ini("BankModConfig"), "[BANK_SETTINGS]\nSavingsBalance=2100000000\n");
+            Host.Start(folder);
+            for (int i = 0; i < 72000; i++) Host.Frame();
+            Assert.Equal("2205000000", Setting("BankModConfig", "SavingsBalance"));
+        }
+
+        [Fact]
         public void B5_BusinessDepositAndWithdraw()
         {
             NewGame();

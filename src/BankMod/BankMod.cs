@@ -25,7 +25,7 @@ namespace BankMod
         private ScriptSettings config;
 
         private int checkingBalance = 4000;
-        private int savingsBalance = 0;
+        private long savingsBalance = 0;
         private int businessAccountBalance = 4000;
         private int interestTicks = 0;
 
@@ -77,7 +77,7 @@ namespace BankMod
             // Missing or unreadable keys fall back to the given default: 4000 for checking and
             // business, 0 for savings.
             checkingBalance = config.GetValue<int>("BANK_SETTINGS", "CheckingBalance", 4000);
-            savingsBalance = config.GetValue<int>("BANK_SETTINGS", "SavingsBalance", 0);
+            savingsBalance = config.GetValue<long>("BANK_SETTINGS", "SavingsBalance", 0);
             businessAccountBalance = config.GetValue<int>("BANK_SETTINGS", "BusinessAccountBalance", 4000);
         }
 
@@ -88,7 +88,7 @@ namespace BankMod
         private void SaveConfiguration()
         {
             config.SetValue<int>("BANK_SETTINGS", "CheckingBalance", checkingBalance);
-            config.SetValue<int>("BANK_SETTINGS", "SavingsBalance", savingsBalance);
+            config.SetValue<long>("BANK_SETTINGS", "SavingsBalance", savingsBalance);
             config.SetValue<int>("BANK_SETTINGS", "BusinessAccountBalance", businessAccountBalance);
             // Save writes the whole settings file. It runs after every transaction, not only at
             // shutdown.
@@ -315,11 +315,15 @@ namespace BankMod
 
         private void UpdateDisplay()
         {
-            // The status items start with the balance in their description, but this method writes
-            // it into the title. Until the first call, the title reads only "Account Status".
+            // The status items start with the balance in their description, and this method writes
+            // it into the title and the description. Until the first call, the title reads only
+            // "Account Status".
             if (checkingInfoItem != null) checkingInfoItem.Title = $"Account Status: ${checkingBalance:N0}";
             if (savingsInfoItem != null) savingsInfoItem.Title = $"Account Status: ${savingsBalance:N0}";
             if (businessInfoItem != null) businessInfoItem.Title = $"Account Status: ${businessAccountBalance:N0}";
+            if (checkingInfoItem != null) checkingInfoItem.Description = $"Balance: ${checkingBalance:N0}";
+            if (savingsInfoItem != null) savingsInfoItem.Description = $"Balance: ${savingsBalance:N0}";
+            if (businessInfoItem != null) businessInfoItem.Description = $"Balance: ${businessAccountBalance:N0}";
         }
 
         private void OnTick(object sender, EventArgs e)
@@ -338,7 +342,7 @@ namespace BankMod
                 interestTicks = 0;
                 // The cast truncates toward zero. For example, 1,999 * 0.05 = 99.95 pays 99, and
                 // any balance below 20 earns nothing.
-                int interestAmount = (int)(savingsBalance * 0.05f);
+                long interestAmount = (long)(savingsBalance * 0.05f);
                 // Skipping zero payouts avoids a file write and a "+$0" ticker for small or empty
                 // savings.
                 if (interestAmount > 0)
