@@ -104,7 +104,7 @@ namespace Tests
             Press(Keys.F10, Keys.Down, Keys.Down, Keys.Right);
             Assert.True(Ticker("Set to every 6 in-game day(s)"));
             Assert.Equal("6", Setting("LATaxSystemConfig", "DaysRemaining"));
-            Press(Keys.Down, Keys.Right, Keys.Right);
+            Press(Keys.Down, Keys.Right);
             Assert.Equal("0.075", Setting("LATaxSystemConfig", "TaxRateStepPercent"));
             Cash = 100000;
             Days(5);

@@ -643,6 +643,8 @@ namespace RealismTaxMod
                 new string[] { "2.5%", "5.0%", "7.5%", "10.0%" }
             );
             stepRateItem.Description = "Adjust the percentage step that tax tiers increase by.";
+            // Preselects the saved step so the list shows the rate in use.
+            stepRateItem.SelectedItem = (taxRateStepPercent * 100).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "%";
 
             // --- Accumulated Refund Claim ---
             applyDeductionItem = new NativeItem("Claim Stacked Refund Pool", string.Format("Claim accumulated refunds (Available: +${0:N0}).", stackedRefundPool));
@@ -687,6 +689,7 @@ namespace RealismTaxMod
 
                 stackedRefundPool = 0;
                 isPlayerInPrison = false;
+                Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
                 prisonDaysRemaining = 0;
                 taxEvadedPendingAudit = false;
                 sweepCount = 0;
@@ -772,14 +775,15 @@ namespace RealismTaxMod
             if (isPlayerInPrison)
             {
                 // Leaving the radius adds a day to the sentence and puts the player back in the
-                // cell. A wanted level is set, and the police are told to ignore the player.
+                // cell. A wanted level is set, and the police are told to ignore the player until
+                // release.
                 if (playerPos.DistanceTo(PrisonCenter) > PrisonRadius)
                 {
                     prisonDaysRemaining++; 
                     Game.Player.Character.Position = PrisonCellSpawn;
                     Game.Player.Wanted.SetWantedLevel(1, false);
                     Game.Player.Wanted.ApplyWantedLevelChangeNow(false);
-                    Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Character.Handle, true);
+                    Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, true);
                     Notification.PostTicker("~r~[ESCAPE ATTEMPT CAUGHT]~w~\nGuards intercepted your escape! +1 In-Game Day added.", true, true);
                     SaveConfiguration();
                 }
@@ -1058,6 +1062,7 @@ namespace RealismTaxMod
         private void ReleaseFromPrisonToPoliceStation()
         {
             isPlayerInPrison = false;
+            Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
             prisonDaysRemaining = 0;
             sweepCount = 0;
             ResetSweepMarkers();
@@ -1088,6 +1093,7 @@ namespace RealismTaxMod
             if (rand.Next(1, 101) <= 50)
             {
                 isPlayerInPrison = false;
+                Function.Call(Hash.SET_POLICE_IGNORE_PLAYER, Game.Player.Handle, false);
                 prisonDaysRemaining = 0;
                 sweepCount = 0;
                 ResetSweepMarkers();

@@ -34,6 +34,10 @@ namespace GTA
 
     public class Player
     {
+        /// <summary>
+        /// The player's index: 0, the only player.
+        /// </summary>
+        public int Handle => 0;
         public int Money { get; set; }
         public Ped Character { get; } = new Ped();
         public Wanted Wanted { get; } = new Wanted();
