@@ -148,7 +148,7 @@ namespace RealismTaxMod
         private int daysUntilBizCardFee = 10;
 
         private NativeItem statusItem;
-        private NativeItem applyDeductionItem;
+        private NativeItem claimRefundItem;
         private NativeItem lawyerParoleItem;
         private NativeItem creditCardTierItem;
         private NativeItem creditScoreItem;
@@ -647,7 +647,7 @@ namespace RealismTaxMod
             stepRateItem.SelectedItem = (taxRateStepPercent * 100).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "%";
 
             // --- Accumulated Refund Claim ---
-            applyDeductionItem = new NativeItem("Claim Stacked Refund Pool", string.Format("Claim accumulated refunds (Available: +${0:N0}).", stackedRefundPool));
+            claimRefundItem = new NativeItem("Claim Stacked Refund Pool", string.Format("Claim accumulated refunds (Available: +${0:N0}).", stackedRefundPool));
 
             // --- Lawyer Parole Option ---
             lawyerParoleItem = new NativeItem("Hire Lawyer (50/50 Chance Parole)", "Pay $2,500 to hire a defense attorney. 50% chance to win parole and community service.");
@@ -702,7 +702,7 @@ namespace RealismTaxMod
                 UpdateCreditMenuDisplay();
                 UpdateBusinessCreditDisplay();
                 UpdateStatusDisplay();
-                UpdateDeductionDisplay();
+                UpdateRefundDisplay();
 
                 resetConfirmMenu.Visible = false;
                 Notification.PostTicker("~r~[MOD RESET]~w~ All progress has been successfully reset to defaults.", true, true);
@@ -747,7 +747,7 @@ namespace RealismTaxMod
             };
 
             lawyerParoleItem.Activated += (sender, args) => AttemptLawyerParole();
-            applyDeductionItem.Activated += (sender, args) => ClaimStackedRefund();
+            claimRefundItem.Activated += (sender, args) => ClaimStackedRefund();
             payTaxItem.Activated += (sender, args) => ProcessTaxAssessment();
             evadeTaxItem.Activated += (sender, args) => AttemptTaxEvasion();
             
@@ -755,7 +755,7 @@ namespace RealismTaxMod
             mainMenu.Add(statusItem);
             mainMenu.Add(cycleDaysItem);
             mainMenu.Add(stepRateItem);
-            mainMenu.Add(applyDeductionItem);
+            mainMenu.Add(claimRefundItem);
             mainMenu.Add(lawyerParoleItem);
             mainMenu.Add(payTaxItem);
             mainMenu.Add(evadeTaxItem);
@@ -1150,7 +1150,7 @@ namespace RealismTaxMod
             // A completed assessment clears any pending audit. This includes one started by Pay
             // Taxes Now.
             taxEvadedPendingAudit = false;
-            UpdateDeductionDisplay();
+            UpdateRefundDisplay();
             SaveConfiguration();
         }
 
@@ -1202,7 +1202,7 @@ namespace RealismTaxMod
             Game.Player.Money += stackedRefundPool;
             Notification.PostTicker(string.Format("~g~[Refund Claimed]~w~ +${0:N0}", stackedRefundPool), true, true);
             stackedRefundPool = 0;
-            UpdateDeductionDisplay();
+            UpdateRefundDisplay();
             SaveConfiguration();
         }
 
@@ -1220,9 +1220,9 @@ namespace RealismTaxMod
             if (statusItem != null) statusItem.Title = "Status: " + GetStatusText();
         }
 
-        private void UpdateDeductionDisplay()
+        private void UpdateRefundDisplay()
         {
-            if (applyDeductionItem != null) applyDeductionItem.Description = string.Format("Claim accumulated refunds (Available: +${0:N0}).", stackedRefundPool);
+            if (claimRefundItem != null) claimRefundItem.Description = string.Format("Claim accumulated refunds (Available: +${0:N0}).", stackedRefundPool);
         }
 
         /// <summary>
